@@ -1,0 +1,9 @@
+using Mirror;
+
+namespace WandFusion
+{
+    /// <summary>Просьба клиента прислать все слияния, случившиеся до его подключения.</summary>
+    public struct FuseSyncRequestMsg : NetworkMessage
+    {
+    }
+}
