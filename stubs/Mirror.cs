@@ -159,8 +159,8 @@ namespace Mirror
         /// <summary>Raised on the main thread for each client that connects, the host's own one too.</summary>
         public static event Action<NetworkConnectionToClient> OnConnectedEvent;
 
-        /// <summary>Listens on the loopback; port 0 takes a free one, which is returned.</summary>
-        public static int Listen(int port)
+        /// <summary>Listens on the loopback; port 0 takes a free one.</summary>
+        public static void Listen(int port)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
@@ -184,7 +184,6 @@ namespace Mirror
                     // stopped
                 }
             }) { IsBackground = true }.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         public static void Shutdown()

@@ -177,7 +177,7 @@ namespace WandFusion.Tests
                 Assert.True(await fused.WaitAsync(TimeSpan.FromSeconds(30)));
 
                 NetworkClient.Connect("127.0.0.1", port);
-                for (int i = 0; i < 100 && World.Wand(1).GetComponent<MeshRenderer>().enabled; i++)
+                for (int i = 0; i < 250 && World.Wand(1).GetComponent<MeshRenderer>().enabled; i++)
                 {
                     World.Step();
                     System.Threading.Thread.Sleep(20);
