@@ -222,8 +222,7 @@ namespace Mirror
         {
             NetworkIdentity identity = obj.GetComponent<NetworkIdentity>();
             spawned.Remove(identity.netId);
-            if (NetworkClient.spawned.TryGetValue(identity.netId, out NetworkIdentity local) && local == identity)
-                NetworkClient.spawned.Remove(identity.netId);
+            NetworkClient.spawned.Remove(identity.netId);
             UnityEngine.Object.Destroy(obj);
         }
     }
