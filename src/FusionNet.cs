@@ -139,16 +139,16 @@ namespace WandFusion
             foreach (System.Collections.Generic.KeyValuePair<uint, uint> pair in FusionRegistry.AllPairs().ToList())
             {
                 // pair.Value is the absorbed wand, which is the one that gets the hider.
-                NetworkPuppetWandProp hostWand = FindWand(pair.Value);
+                NetworkPuppetWandProp absorbedWand = FindWand(pair.Value);
 
                 // Поглощённой палки у нас нет - пропускаем.
-                if (hostWand == null)
+                if (absorbedWand == null)
                 {
                     continue;
                 }
 
-                FusedWandHider hider = hostWand.GetComponent<FusedWandHider>()
-                                       ?? hostWand.gameObject.AddComponent<FusedWandHider>();
+                FusedWandHider hider = absorbedWand.GetComponent<FusedWandHider>()
+                                       ?? absorbedWand.gameObject.AddComponent<FusedWandHider>();
                 hider.HostNetId = pair.Key;
             }
         }
