@@ -21,22 +21,22 @@ namespace WandFusion
         public static void Add(uint host, uint absorbed)
         {
             // Поглощенную палку тоже можно поглотить (например A поглотил B, C поглотил A).
-            if (Absorbed.TryGetValue(absorbed, out List<uint> otherHostAbsorbedsWands))
+            if (Absorbed.TryGetValue(absorbed, out List<uint> absorbedByAbsorbed))
             {
                 Absorbed.Remove(absorbed);
                 // The transfer is recursive through Add, but the nested wands have no entries of
                 // their own, so the recursion is at most one level deep.
-                foreach (uint w in otherHostAbsorbedsWands) Add(host, w);
+                foreach (uint w in absorbedByAbsorbed) Add(host, w);
             }
 
-            if (!Absorbed.TryGetValue(host, out List<uint> hostAbsorbedsWands))
+            if (!Absorbed.TryGetValue(host, out List<uint> absorbedByHost))
             {
-                hostAbsorbedsWands = new List<uint>();
-                Absorbed[host] = hostAbsorbedsWands;
+                absorbedByHost = new List<uint>();
+                Absorbed[host] = absorbedByHost;
             }
 
             // Не добавляем одну и ту же пару повторно
-            if (!hostAbsorbedsWands.Contains(absorbed)) hostAbsorbedsWands.Add(absorbed);
+            if (!absorbedByHost.Contains(absorbed)) absorbedByHost.Add(absorbed);
         }
 
         /// <summary>Все палки, поглощённые этой. null - если таких нет.</summary>
