@@ -50,11 +50,11 @@ namespace WandFusion
             if (conn?.identity == null) return;
 
             Pawn pawn = conn.identity.GetComponent<Pawn>();
-            PawnPropInteractions piActions = pawn != null ? pawn.PropInteractions : null;
-            if (piActions == null) return;
+            PawnPropInteractions interactions = pawn != null ? pawn.PropInteractions : null;
+            if (interactions == null) return;
 
-            NetworkPuppetWandProp right = piActions.NetworkCurrentRightHandNetworkProp as NetworkPuppetWandProp;
-            NetworkPuppetWandProp left = piActions.NetworkCurrentLeftHandNetworkProp as NetworkPuppetWandProp;
+            NetworkPuppetWandProp right = interactions.NetworkCurrentRightHandNetworkProp as NetworkPuppetWandProp;
+            NetworkPuppetWandProp left = interactions.NetworkCurrentLeftHandNetworkProp as NetworkPuppetWandProp;
             if (right == null || left == null || right == left) return;
 
             // Только палки (не свечки/лампы).
