@@ -175,7 +175,7 @@ namespace WandFusion
             // counts set by the callers.
             emission.rateOverTime = 0f;
 
-            renderer = go.GetComponent<ParticleSystemRenderer>() as ParticleSystemRenderer;
+            renderer = go.GetComponent<ParticleSystemRenderer>();
             renderer.sharedMaterial = mat;
 
             // The object is destroyed after 4 s. Fog lifetime can reach 0.25 + 2.6 = 2.85 s, so 4
